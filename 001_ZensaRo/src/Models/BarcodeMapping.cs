@@ -1,0 +1,30 @@
+using ZensaRo.Models.Rfq;
+using MinoLin;
+using MinoLin.Serialization;
+
+namespace ZensaRo.Models;
+
+/// <summary>
+/// What a scanned code refers to; Unknown covers codes matching none of the listed kinds.
+/// </summary>
+public enum BarCodeReferenceType
+{
+    Equipment,
+    Account,
+    WorkOrder,
+    PurchaseOrder,
+    Inventory,
+    Unknown
+}
+
+/// <summary>
+/// The kind of transaction a scan is recorded under.
+/// </summary>
+public enum BarCodeTransType
+{
+    Charge,
+    Receive,
+    Physical,
+    MeterReading,
+    BarcodeMapping
+}

@@ -1,0 +1,6 @@
+using Microsoft.Data.SqlClient;
+using SharedCode;
+
+namespace MinoLin
+{
+}
