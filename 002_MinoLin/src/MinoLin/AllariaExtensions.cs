@@ -1,4 +1,5 @@
 using System.Reflection;
+using SharedCode.MvvmModels;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 

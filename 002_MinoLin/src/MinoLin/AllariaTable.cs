@@ -4,6 +4,7 @@ using SharedCode;
 using System.Collections;
 using System.ComponentModel;
 using System.Reflection;
+using SharedCode.MvvmModels;
 using System.Text;
 
 namespace MinoLin;

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using SharedCode;
-using SharedCode.Helpers;
+using static SharedCode.Helpers;
 using SharedCode.MvvmModels;
 
 

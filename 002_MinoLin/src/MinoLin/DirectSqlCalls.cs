@@ -87,6 +87,17 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
         }
     }
 
+    /// <summary>
+    /// Binds the values to @p0, @p1, ... in order; a null value is sent as DBNull.
+    /// </summary>
+    private static void AddParameters(SqlCommand sqlCommand, object?[]? parameters)
+    {
+        for (int i = 0; i < (parameters?.Length ?? 0); i++)
+        {
+            sqlCommand.Parameters.AddWithValue($"@p{i}", parameters![i] ?? DBNull.Value);
+        }
+    }
+
     private void _sqlCmd_StatementCompleted(object sender, System.Data.StatementCompletedEventArgs e)
     {
         RowCount = e.RecordCount;
@@ -137,7 +148,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
         return sqlResults;
     }
 
-    private async Task<CogSqlResults> ExecuteNonReader(string sqlString, int transactionId, bool useScaler = false)
+    private async Task<CogSqlResults> ExecuteNonReader(string sqlString, int transactionId, bool useScaler = false, object?[]? parameters = null)
     {
         CogSqlResults sqlResults = new();
         try
@@ -150,6 +161,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
             sqlResults.HasRows = false;
             await using SqlCommand sqlCommand = new(sqlString, SqlConnect, Sqltransaction) { CommandTimeout = SqlCommandTimeout };
             SqlCmd = sqlCommand;
+            AddParameters(sqlCommand, parameters);
             sqlCommand.StatementCompleted += _sqlCmd_StatementCompleted;
             if (useScaler)
             {
@@ -188,9 +200,9 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
     /// <param name="admin">if set to <c>true</c> [admin].</param>
     /// <returns></returns>
     /// <exception cref="AllariaReadException"></exception>
-    public async Task<object?> ExecuteScalerAsync(string sqlStatement, int transactionId, bool admin = false)
+    public async Task<object?> ExecuteScalerAsync(string sqlStatement, int transactionId = 0, bool admin = false, object?[]? parameters = null)
     {
-        CogSqlResults cogSqlResults = await ExecuteNonReader(sqlStatement, transactionId, true).ConfigureAwait(false);
+        CogSqlResults cogSqlResults = await ExecuteNonReader(sqlStatement, transactionId, true, parameters).ConfigureAwait(false);
         if (cogSqlResults.Error)
         {
             throw new AllariaReadException(cogSqlResults.Message);
@@ -207,9 +219,9 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
     /// <param name="admin">if set to <c>true</c> [admin].</param>
     /// <returns></returns>
     /// <exception cref="AllariaReadException"></exception>
-    public async Task<T?> ExecuteScalerAsync<T>(string sqlStatement, int transactionId, bool admin = false)
+    public async Task<T?> ExecuteScalerAsync<T>(string sqlStatement, int transactionId = 0, bool admin = false, object?[]? parameters = null)
     {
-        CogSqlResults cogSqlResults = await ExecuteNonReader(sqlStatement, transactionId, true).ConfigureAwait(false);
+        CogSqlResults cogSqlResults = await ExecuteNonReader(sqlStatement, transactionId, true, parameters).ConfigureAwait(false);
         if (cogSqlResults.Error)
         {
             throw new AllariaReadException(cogSqlResults.Message);
@@ -309,7 +321,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
         }
     }
 
-    public async Task<CogSqlResults> ExecuteReaderAsync(string sqlStatement, int transactionId, bool admin = false)
+    public async Task<CogSqlResults> ExecuteReaderAsync(string sqlStatement, int transactionId = 0, bool admin = false, object?[]? parameters = null)
     {
         sqlStatement = sqlStatement.Replace(Environment.NewLine, " ");
         CogSqlResults sqlResults = new();
@@ -323,6 +335,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
             sqlResults.HasRows = false;
             await using SqlCommand sqlCommand = new(sqlStatement, SqlConnect, Sqltransaction) { CommandTimeout = SqlCommandTimeout };
             SqlCmd = sqlCommand;
+            AddParameters(sqlCommand, parameters);
             SqlDataReader = await sqlCommand.ExecuteReaderAsync(System.Data.CommandBehavior.Default).ConfigureAwait(false);
             System.Data.DataTable? schematable = SqlDataReader.GetSchemaTable();
             if (schematable is not null)

@@ -21,9 +21,11 @@ namespace MinoLin
         /// the first row in an SQL statement's results returned 
         /// from an SQL serverm or null if the statement did not return 
         /// any results</returns>
+        /// <param name="parameters">Values for @p0, @p1, ... in the statement, in that order.</param>
         public Task<object?> ExecuteScalerAsync(string sqlStatement,
-                                                int transactionId,
-                                                bool admin = false);
+                                                int transactionId = 0,
+                                                bool admin = false,
+                                                object?[]? parameters = null);
 
         /// <summary>
         /// Generic variant of the ExecuteScalerAsync method. 
@@ -37,9 +39,11 @@ namespace MinoLin
         /// the first row in an SQL statement's results returned 
         /// from an SQL server, or null if the statement did not return 
         /// any results</returns>
+        /// <param name="parameters">Values for @p0, @p1, ... in the statement, in that order.</param>
         public Task<T?> ExecuteScalerAsync<T>(string sqlStatement,
-                                              int transactionId,
-                                              bool admin = false);
+                                              int transactionId = 0,
+                                              bool admin = false,
+                                              object?[]? parameters = null);
 
         /// <summary>
         /// Executes an SQL statement. This method should only be used for
@@ -69,9 +73,11 @@ namespace MinoLin
         /// return results.</param>
         /// <returns>The results of the SQL statement 
         /// in a CogSqlResults object</returns>
+        /// <param name="parameters">Values for @p0, @p1, ... in the statement, in that order.</param>
         public Task<CogSqlResults> ExecuteReaderAsync(string sqlStatement,
-                                                      int transactionId,
-                                                      bool admin = false);
+                                                      int transactionId = 0,
+                                                      bool admin = false,
+                                                      object?[]? parameters = null);
 
         /// <summary>
         /// Pulls the next chunk of rows from a reader opened by ExecuteReaderAsync, identified by

@@ -28,13 +28,13 @@ namespace MinoLin
         //=================================================================
         //  This will send the SQl statment to the SQL server and return the scalar result.
         //=================================================================
-        public async Task<object> ExecuteScalerAsync(string sqlStatement, int transactionId, bool admin = false)
+        public async Task<object> ExecuteScalerAsync(string sqlStatement, int transactionId = 0, bool admin = false, object?[]? parameters = null)
         {
-            return await ExecuteNonReaderAsync(sqlStatement, transactionId, admin);
+            return await ExecuteNonReaderAsync(sqlStatement, transactionId, admin, parameters);
         }
-        public async Task<T> ExecuteScalerAsync<T>(string sqlStatement, int transactionId, bool admin = false)
+        public async Task<T> ExecuteScalerAsync<T>(string sqlStatement, int transactionId = 0, bool admin = false, object?[]? parameters = null)
         {
-            var value = await ExecuteNonReaderAsync(sqlStatement, transactionId, admin);
+            var value = await ExecuteNonReaderAsync(sqlStatement, transactionId, admin, parameters);
             try
             {
                 return value is T ? (T)value : (T)Convert.ChangeType(value, typeof(T));
@@ -47,7 +47,7 @@ namespace MinoLin
             {
                 return default(T);
             }        }
-        private async Task<object> ExecuteNonReaderAsync(string sqlStatement, int transactionId, bool admin = false)
+        private async Task<object> ExecuteNonReaderAsync(string sqlStatement, int transactionId, bool admin = false, object?[]? parameters = null)
         {
             CogSqlResults res = new();
             try
@@ -59,6 +59,7 @@ namespace MinoLin
                 ts.SqlCommandString = sqlStatement;
                 ts.Token = this.AccessToken;
                 ts.TransactionId = transactionId;
+                ts.Parameters = parameters;
                 MemoryStream m = new() { Position = 0 };
                 var ser = new CsonSerializer();
                 ts.Serialize(ser, ref m);
@@ -159,7 +160,7 @@ namespace MinoLin
         //  if isreader true it will return the port # to make further read calls to.  The reader should be finished
         //  and disposed by the caller.
         //=================================================================
-        public async Task<CogSqlResults> ExecuteReaderAsync(string sqlStatement, int transactionId, bool admin = false)
+        public async Task<CogSqlResults> ExecuteReaderAsync(string sqlStatement, int transactionId = 0, bool admin = false, object?[]? parameters = null)
         {
             var res = new CogSqlResults();
             try
@@ -171,6 +172,7 @@ namespace MinoLin
                 ts.SqlCommandString = sqlStatement;
                 ts.Token = this.AccessToken;
                 ts.TransactionId = transactionId;
+                ts.Parameters = parameters;
                 MemoryStream m = new() { Position = 0 };
                 var ser = new CsonSerializer();
                 ts.Serialize(ser, ref m);

@@ -2,8 +2,16 @@ namespace SharedCode;
 
 // These values are specifically chosen for maximum backward/forward
 // compatibility.  These values should always be stored in a database in the serialized form.
+/// <summary>
+/// Identifies the type of a serialized value.
+/// </summary>
 public enum CsonPrimType: byte
 {
+    /// <summary>
+    /// Each type code is one byte on the wire. Most types take a pair of values, the plain form
+    /// even and the nullable form odd, for example Int32 10 and Int32Nullable 11. Renumbering
+    /// any value breaks data that was already serialized.
+    /// </summary>
     Null = 0,
     Char = 2,
     CharNullable = 3,

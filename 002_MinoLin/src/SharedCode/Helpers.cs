@@ -29,7 +29,7 @@ public static class Helpers
         return result; // parsing successful
     }
 
-    public static string ByteArrayToHex(byte[] bytes)
+    public static string ByteArrayToHex(this byte[] bytes)
     {
         var c = new char[bytes.Length * 2];
         for (var i = 0; i < bytes.Length; i++)
