@@ -1,5 +1,4 @@
 using System.Timers;
-using ZensaRo.Services.Data;
 using ZensaRo.Services.Navigation;
 using Timer = System.Timers.Timer;
 

@@ -122,7 +122,7 @@ namespace ZensaRo
 
             GALTEZADeviceProduct.Rows[0].DeviceGuid = DeviceGuid;
             GALTEZADeviceProduct.Rows[0].RegistrationDate = DateTime.Now;
-            GALTEZADeviceProduct.Rows[0].AllariaModified = AllariaRecordStatus.Updated;
+            GALTEZADeviceProduct.Rows[0].AllariaModified = AllariaRecordStatus.Modified;
 
             await GALTEZADeviceProduct.UpdateAsync();
 

@@ -63,7 +63,6 @@ public static class MauiProgram
     public static MauiAppBuilder RegisterViews(this MauiAppBuilder mauiAppBuilder)
     {
         mauiAppBuilder.Services.AddTransient<HomePage>();
-        mauiAppBuilder.Services.AddTransient<MainPage>();
         mauiAppBuilder.Services.AddTransient<ChargePage>();
         mauiAppBuilder.Services.AddTransient<ReceivePage>();
         mauiAppBuilder.Services.AddTransient<PhysicalPage>();

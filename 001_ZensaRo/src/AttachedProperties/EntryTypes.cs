@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using ZensaRo.Converters;
 using ZensaRo.Models;
 using MinoLin;
 

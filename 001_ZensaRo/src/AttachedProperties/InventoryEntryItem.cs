@@ -1,4 +1,3 @@
-using Syncfusion.Maui.DataGrid.Helper;
 
 namespace ZensaRo.AttachedProperties;
 

@@ -1,6 +1,4 @@
-using ZensaRo.Models.Rfq;
 using MinoLin;
-using MinoLin.Serialization;
 
 namespace ZensaRo.Models;
 

@@ -2,14 +2,15 @@ using MinoLin;
 
 namespace ZensaRo.Models;
 
-public class SimpleTransaction : ObservableAllariaRecord
+public class SimpleTransaction : AllariaRecord
 {
     private int _barCodeTransId;
     private int _transType;
-    public string _code;
+    public string? _code;
     private decimal? _quantity;
     private DateTime _effDate;
 
+    [PrimaryKey]
     public int BarCodeTransId
     {
         get => _barCodeTransId;
@@ -22,7 +23,7 @@ public class SimpleTransaction : ObservableAllariaRecord
         set => SetProperty(ref _transType, value);
     }
 
-    public string Code
+    public string? Code
     {
         get => _code;
         set => SetProperty(ref _code, value);

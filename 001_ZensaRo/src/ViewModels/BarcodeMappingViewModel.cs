@@ -215,7 +215,7 @@ namespace ZensaRo.ViewModels
                 var effDate = (DateTime)fileDate;
                 var newRow = this.Transactions.NewRow(true);
                 newRow.EffDate = effDate;
-                newRow.TransType = (int)BarCodeTransactionType.MappedBarcode;
+                newRow.TransType = (int)BarCodeTransType.BarcodeMapping;
                 newRow.InvCodeId = this.InvItem.InvItem.InventorId;
                 newRow.MappingCode = this.MappedItem.DisplayedText;
                 newRow.UserId = GlobalData.UserId;

@@ -7,7 +7,6 @@ using OfflineTransactions.Handlers;
 using ZensaRo.AttachedProperties;
 using ZensaRo.Models;
 using ZensaRo.Services;
-using ZensaRo.Services.BaseEntryItem;
 using ZensaRo.Services.Dialog;
 using ZensaRo.Services.Messages;
 using ZensaRo.Services.Navigation;
@@ -344,7 +343,7 @@ namespace ZensaRo.ViewModels
                 var effDate = (DateTime)fileDate;
                 var newRow = this.Transactions.NewRow(true);
                 newRow.EffDate = effDate;
-                newRow.TransType = (int)BarCodeTransactionType.Charge;
+                newRow.TransType = (int)BarCodeTransType.Charge;
                 newRow.RefType = (int?)RefItem.RefType;
                 newRow.RefValueOne = RefItem.RefData;
                 newRow.Quantity = QtyItem.Qty;
