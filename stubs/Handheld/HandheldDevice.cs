@@ -43,7 +43,7 @@ public sealed class HandheldDevice
         {
             _out.WriteLine($"[choose] {sheet.Title}: {string.Join(" | ", sheet.Buttons.Append(sheet.Cancel))}");
             string reply = await Ask();
-            return sheet.Buttons.FirstOrDefault(b => string.Equals(b, reply, StringComparison.OrdinalIgnoreCase)) ?? sheet.Cancel;
+            return sheet.Buttons.FirstOrDefault(b => reply.Length > 0 && b.Contains(reply, StringComparison.OrdinalIgnoreCase)) ?? sheet.Cancel;
         };
     }
 
@@ -74,7 +74,6 @@ public sealed class HandheldDevice
         alerts.GetType().GetMethod("Subscribe", Internal | BindingFlags.Public)!.Invoke(alerts, null);
         _window.DescendantAdded += (_, e) => Attach(e.Element);
         Attach(_window);
-        if (Environment.GetEnvironmentVariable("HH_DEBUG") != null) { Shell.Navigated += (_, e) => _out.WriteLine($"[navigated] {e.Current?.Location} {Shell.CurrentItem?.CurrentItem?.CurrentItem?.Route}"); Shell.Navigating += (_, e) => _out.WriteLine($"[navigating] {e.Target?.Location}"); }
         ShowContent();
         WaitIdle();
     }
@@ -128,8 +127,7 @@ public sealed class HandheldDevice
                 case "open":
                     ShellContent content = Shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items)
                         .First(c => c.FlyoutItemIsVisible && string.Equals(c.Title, rest, StringComparison.OrdinalIgnoreCase));
-                    var t = Shell.GoToAsync("//" + content.Route);
-                    if (Environment.GetEnvironmentVariable("HH_DEBUG") != null) t.ContinueWith(x => _out.WriteLine($"[goto] {x.Status} {x.Exception}"));
+                    _ = Shell.GoToAsync("//" + content.Route);
                     break;
                 case "back": _ = Shell.GoToAsync(".."); break;
                 case "network": _network.Switch(words[1] == "on"); break;
@@ -141,7 +139,7 @@ public sealed class HandheldDevice
         }
         catch (Exception ex)
         {
-            _out.WriteLine($"[device] {(Environment.GetEnvironmentVariable("HH_DEBUG") != null ? ex : ex.Message)}");
+            _out.WriteLine($"[device] {ex.Message}");
         }
         WaitIdle();
         return true;
@@ -150,7 +148,6 @@ public sealed class HandheldDevice
     /// <summary>Moves the screen's one focus to <paramref name="view"/> (none when null).</summary>
     public void MoveFocus(IView? view)
     {
-        if (Environment.GetEnvironmentVariable("HH_DEBUG") != null) _out.WriteLine($"[focus] {view}");
         if (_focused != null && _focused != view) _focused.IsFocused = false;
         _focused = view;
         if (view != null) view.IsFocused = true;
@@ -194,8 +191,6 @@ public sealed class HandheldDevice
     {
         foreach (Element e in Descendants(element).Prepend(element))
         {
-            if (e is Page p) p.NavigatedTo += (_, _) => { if (Environment.GetEnvironmentVariable("HH_DEBUG") != null) _out.WriteLine($"[navigatedto] {p.GetType().Name}"); };
-            if (Environment.GetEnvironmentVariable("HH_DEBUG") != null) _out.WriteLine($"[attach] {e.GetType().Name} {Environment.StackTrace.Split('\n').Length}");
             if (e is Page page)
                 typeof(VisualElement).GetProperty("IsPlatformEnabled", Internal)!.SetValue(page, true);
             else if (e is Entry or Button or ImageButton or Picker && ((VisualElement)e).Handler == null)
@@ -227,7 +222,7 @@ public sealed class HandheldDevice
     }
 
     private static IEnumerable<IVisualTreeElement> VisibleViews(IVisualTreeElement element) =>
-        element.GetVisualChildren().Where(c => c is not VisualElement { IsVisible: false })
+        element is SfDataGrid ? [] : element.GetVisualChildren().Where(c => c is not VisualElement { IsVisible: false })
             .SelectMany(c => VisibleViews(c).Prepend(c));
 
     /// <summary>Prints what the screen shows.</summary>
@@ -257,6 +252,8 @@ public sealed class HandheldDevice
 
     private void ShowGrid(SfDataGrid grid)
     {
+        foreach (View old in _cells.Values) grid.RemoveLogicalChild(old);
+        _cells.Clear();
         _out.WriteLine("  " + string.Join(" | ", grid.Columns.Select(c => c.HeaderText)));
         int row = 0;
         foreach (object item in grid.ItemsSource ?? Array.Empty<object>())

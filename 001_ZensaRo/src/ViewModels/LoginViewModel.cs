@@ -160,6 +160,7 @@ namespace ZensaRo.ViewModels
             if (string.IsNullOrEmpty(this.EmpNum) || string.IsNullOrEmpty(this.Password))
             {
                 this.ShowWait = false;
+                this.isEnable = true;
                 await ShowSnackbar("Please enter an Employee Number and PIN.");
             }
             else
@@ -184,6 +185,7 @@ namespace ZensaRo.ViewModels
                 if (userId == 0)
                 {
                     this.ShowWait = false;
+                    this.isEnable = true;
                     await ShowSnackbar("Either the Employee Number or PIN is incorrect.");
                 }
                 else

@@ -103,8 +103,7 @@ public class ViewModelBase(IDialogService dialogService, INavigationService navi
         EntryItem? item = EntryProperties.GetEntryItem(entry);
         if (item != null)
             item.ScannedBarcodeValue = message.Value;
-        else
-            entry.Text = message.Value;
+        entry.Text = message.Value;
         entry.SendCompleted();
         return Task.CompletedTask;
     }
