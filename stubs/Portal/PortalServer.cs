@@ -151,7 +151,9 @@ public sealed class PortalServer : IDisposable
         }
         catch (Exception ex)
         {
+            // As SQL Server's error number, Data carries SQLite's error code.
             results.Error = true;
+            results.Data = (ex as SqliteException)?.SqliteErrorCode ?? 0;
             results.Message = ex.Message;
         }
         results.Serialize(ser, ref answer);
