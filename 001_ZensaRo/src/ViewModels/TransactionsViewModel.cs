@@ -35,7 +35,7 @@ public class TransactionsViewModel : ViewModelBase
     {
 #if ANDROID
         if (MainActivity.MainActivityInstance != null)
-            MainActivity.MainActivityInstance.RequestedOrientation = Android.Content.PM.ScreenOrientation.Landscape;
+            MainActivity.MainActivityInstance.RequestedOrientation = global::Android.Content.PM.ScreenOrientation.Landscape;
 #endif
         try
         {
@@ -61,7 +61,7 @@ public class TransactionsViewModel : ViewModelBase
     {
 #if ANDROID
         if (MainActivity.MainActivityInstance != null)
-            MainActivity.MainActivityInstance.RequestedOrientation = Android.Content.PM.ScreenOrientation.Portrait;
+            MainActivity.MainActivityInstance.RequestedOrientation = global::Android.Content.PM.ScreenOrientation.Portrait;
 #endif
     }
 
