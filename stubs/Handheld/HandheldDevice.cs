@@ -82,6 +82,9 @@ public sealed class HandheldDevice
     public bool Run(string line)
     {
         line = line.Trim();
+        // The app's idle timer ticks on the main thread, as Android's would.
+        if (typeof(ZensaRo.App).GetField("IdleTimer", Internal)?.GetValue(Application.Current) is System.Timers.Timer timer)
+            timer.SynchronizingObject = _loop;
         if (_answer != null)
         {
             TaskCompletionSource<string> answer = _answer;

@@ -12,7 +12,7 @@ using Microsoft.Maui.Storage;
 namespace Handheld;
 
 /// <summary>The app's main thread: everything posted to it runs when the device pumps it.</summary>
-public sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
+public sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider, System.ComponentModel.ISynchronizeInvoke
 {
     private readonly BlockingCollection<Action> _queue = new();
     private readonly Thread _thread = Thread.CurrentThread;
@@ -48,6 +48,19 @@ public sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherP
         Dispatch(() => { try { d(state); } finally { done.Set(); } });
         done.Wait();
     }
+
+    public bool InvokeRequired => IsDispatchRequired;
+
+    public IAsyncResult BeginInvoke(Delegate method, object?[]? args)
+    {
+        var task = new TaskCompletionSource<object?>(method);
+        Dispatch(() => task.SetResult(method.DynamicInvoke(args)));
+        return task.Task;
+    }
+
+    public object? EndInvoke(IAsyncResult result) => ((Task<object?>)result).Result;
+
+    public object? Invoke(Delegate method, object?[]? args) => EndInvoke(BeginInvoke(method, args));
 
     public override void OperationStarted() => Interlocked.Increment(ref _running);
     public override void OperationCompleted() => Interlocked.Decrement(ref _running);
@@ -183,7 +196,6 @@ public sealed class FocusHandler(HandheldDevice device) : ViewHandler<IView, obj
 }
 
 /// <summary>The font sizes that named sizes ("Small", "Medium", ...) stand for on Android.</summary>
-#pragma warning disable CS0612
 public sealed class NamedFontSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
 {
     public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
@@ -198,4 +210,3 @@ public sealed class NamedFontSizes : Microsoft.Maui.Controls.Internals.IFontName
         _ => 16
     };
 }
-#pragma warning restore CS0612

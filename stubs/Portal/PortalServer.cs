@@ -228,7 +228,7 @@ public sealed class PortalServer : IDisposable
                 rows.Enqueue(Enumerable.Range(0, reader.FieldCount).Select(i => ToSqlServerValue(reader, i)).ToArray());
             if (call.FCall == FunctionCallsEnum.ExecuteScalerAsync)
             {
-                results.Data = rows.Count > 0 ? rows.Peek()[0] : null;
+                results.Data = rows.Count > 0 ? rows.Peek()[0]! : null!;
                 return;
             }
             results.Schema = Schema(reader);

@@ -21,20 +21,16 @@ public class SynchronizedObservableCollection<T> : ObservableCollection<T>, IDis
     /// <summary>Starts from the process-wide MinoLin.AllariaSettings.UseContextPost.</summary>
     public bool UseContextPost { get; set; } = MinoLin.AllariaSettings.UseContextPost;
 
-    public void AddRange(IEnumerable<T> items)
-    {
-        bool suppress = SuppressChangeNotifications;
-        SuppressChangeNotifications = true;
-        foreach (T item in items.ToList()) Add(item);
-        SuppressChangeNotifications = suppress;
-        OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-    }
+    public void AddRange(IEnumerable<T> items) => ForEachThenReset(items, Add);
 
-    public void RemoveRange(IEnumerable<T> items)
+    public void RemoveRange(IEnumerable<T> items) => ForEachThenReset(items, item => Remove(item));
+
+    /// <summary>Changes the collection item by item, then raises one Reset notice for all of it.</summary>
+    private void ForEachThenReset(IEnumerable<T> items, Action<T> change)
     {
         bool suppress = SuppressChangeNotifications;
         SuppressChangeNotifications = true;
-        foreach (T item in items.ToList()) Remove(item);
+        foreach (T item in items.ToList()) change(item);
         SuppressChangeNotifications = suppress;
         OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
