@@ -27,6 +27,7 @@ public sealed class HandheldDevice
     private TaskCompletionSource<string>? _answer;
     private IView? _focused;
     private Page? _shown;
+    private Task _navigation = Task.CompletedTask;
     private readonly Dictionary<(SfDataGrid, int), View> _cells = [];
 
     public HandheldDevice(string dataFolder, TextWriter output)
@@ -130,9 +131,9 @@ public sealed class HandheldDevice
                 case "open":
                     ShellContent content = Shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items)
                         .First(c => c.FlyoutItemIsVisible && string.Equals(c.Title, rest, StringComparison.OrdinalIgnoreCase));
-                    _ = Shell.GoToAsync("//" + content.Route);
+                    _navigation = Shell.GoToAsync("//" + content.Route);
                     break;
-                case "back": _ = Shell.GoToAsync(".."); break;
+                case "back": _navigation = Shell.GoToAsync(".."); break;
                 case "network": _network.Switch(words[1] == "on"); break;
                 default:
                     _out.WriteLine("Commands: show | type NAME TEXT | enter NAME | focus NAME | tap NAME-OR-TEXT [ROW] | pick NAME ITEM |");
@@ -169,8 +170,8 @@ public sealed class HandheldDevice
         while (DateTime.UtcNow < giveUp)
         {
             ShowContent();
-            bool settled = _loop.Running == 0 || _answer != null;
-            if (!_loop.RunNext(TimeSpan.FromMilliseconds(settled ? 150 : 20), ex => _out.WriteLine($"[app error] {ex.Message}")) && settled)
+            bool settled = (_loop.Running == 0 && _navigation.IsCompleted) || _answer != null;
+            if (!_loop.RunNext(TimeSpan.FromMilliseconds(settled ? 200 : 20), ex => _out.WriteLine($"[app error] {ex.Message}")) && settled)
                 return;
         }
     }
