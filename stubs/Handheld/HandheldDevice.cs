@@ -73,7 +73,6 @@ public sealed class HandheldDevice
         _window.Handler = handler;
         object alerts = typeof(Window).GetProperty("AlertManager", Internal)!.GetValue(_window)!;
         alerts.GetType().GetMethod("Subscribe", Internal | BindingFlags.Public)!.Invoke(alerts, null);
-        _window.DescendantAdded += (_, e) => Attach(e.Element);
         Attach(_window);
         ShowContent();
         WaitIdle();

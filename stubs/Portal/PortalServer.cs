@@ -3,6 +3,7 @@
 // SharedCode's own Compression and Crypto), answers the CogPortalCall by its FunctionCallsEnum and
 // runs the SQL on a SQLite database, giving values the types SQL Server would.
 using System.Collections.Concurrent;
+using System.Data;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -223,15 +224,19 @@ public sealed class PortalServer : IDisposable
                 return;
             }
             using SqliteDataReader reader = command.ExecuteReader();
+            DataTable schema = reader.GetSchemaTable();
+            // A table column's declared type, upper case; empty for a computed column.
+            string[] types = Enumerable.Range(0, reader.FieldCount)
+                .Select(i => schema.Rows[i]["BaseColumnName"] is string ? reader.GetDataTypeName(i).ToUpperInvariant() : string.Empty).ToArray();
             var rows = new Queue<object?[]>();
             while (reader.Read())
-                rows.Enqueue(Enumerable.Range(0, reader.FieldCount).Select(i => ToSqlServerValue(reader, i)).ToArray());
+                rows.Enqueue(Enumerable.Range(0, reader.FieldCount).Select(i => ToSqlServerValue(reader, i, types[i])).ToArray());
             if (call.FCall == FunctionCallsEnum.ExecuteScalerAsync)
             {
                 results.Data = rows.Count > 0 ? rows.Peek()[0]! : null!;
                 return;
             }
-            results.Schema = Schema(reader);
+            results.Schema = Schema(reader, schema, types);
             results.HasRows = rows.Count > 0;
             if (results.HasRows)
             {
@@ -266,18 +271,17 @@ public sealed class PortalServer : IDisposable
         return dataSet;
     }
 
-    private static List<SqlColumn> Schema(SqliteDataReader reader)
+    private static List<SqlColumn> Schema(SqliteDataReader reader, DataTable schema, string[] types)
     {
-        var schema = reader.GetSchemaTable();
         var columns = new List<SqlColumn>();
         for (int i = 0; i < reader.FieldCount; i++)
         {
-            Match size = Regex.Match(DeclaredType(reader, i), @"CHAR\((\d+)\)");
+            Match size = Regex.Match(types[i], @"CHAR\((\d+)\)");
             columns.Add(new SqlColumn
             {
                 Name = reader.GetName(i),
                 Ordinal = i,
-                DataType = DeclaredType(reader, i),
+                DataType = types[i],
                 DataSize = size.Success ? int.Parse(size.Groups[1].Value) : int.MaxValue,
                 // SQLite lets a primary key hold NULL; SQL Server does not.
                 AllowNulls = schema.Rows[i]["IsKey"] is not true && schema.Rows[i]["AllowDBNull"] as bool? != false
@@ -286,19 +290,12 @@ public sealed class PortalServer : IDisposable
         return columns;
     }
 
-    /// <summary>The column's declared type, upper case; empty for a computed column.</summary>
-    private static string DeclaredType(SqliteDataReader reader, int i)
-    {
-        var schema = reader.GetSchemaTable();
-        return schema.Rows[i]["BaseColumnName"] is string ? reader.GetDataTypeName(i).ToUpperInvariant() : string.Empty;
-    }
-
     /// <summary>A column's value in the type SQL Server gives its declared type.</summary>
-    private static object? ToSqlServerValue(SqliteDataReader reader, int i)
+    private static object? ToSqlServerValue(SqliteDataReader reader, int i, string declaredType)
     {
         if (reader.IsDBNull(i)) return null;
         object value = reader.GetValue(i);
-        string type = Regex.Replace(DeclaredType(reader, i), @"\(.*\)", string.Empty).Trim();
+        string type = Regex.Replace(declaredType, @"\(.*\)", string.Empty).Trim();
         var invariant = CultureInfo.InvariantCulture;
         switch (type)
         {

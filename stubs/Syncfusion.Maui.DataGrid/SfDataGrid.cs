@@ -31,7 +31,10 @@ namespace Syncfusion.Maui.DataGrid
         public GridLinesVisibility HeaderGridLinesVisibility { get; set; }
         public ColumnWidthMode ColumnWidthMode { get; set; }
 
+        // Rows are not measured with no screen, so no height is ever asked for.
+#pragma warning disable CS0067
         public event EventHandler<DataGridQueryRowHeightEventArgs>? QueryRowHeight;
+#pragma warning restore CS0067
     }
 
     public class DataGridQueryRowHeightEventArgs : EventArgs

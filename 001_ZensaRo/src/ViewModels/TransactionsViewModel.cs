@@ -39,14 +39,9 @@ public class TransactionsViewModel : ViewModelBase
 #endif
         try
         {
-            var portal = await GlobalData.GetAuthorizedPortalConnection();
-            var table = new AllariaTable<SimpleTransaction>(portal);
-            var results = await portal.ExecuteReaderAsync(PendingScansSql, parameters: [GlobalData.DeviceId]);
-            if (results.Error)
-                throw new AllariaReadException(results.Message);
+            var table = await Lookup.ReadTableAsync<SimpleTransaction>(await GlobalData.GetAuthorizedPortalConnection(), PendingScansSql, GlobalData.DeviceId);
             // Rows are deleted from the table they were read from.
-            table.BuildMapData(results, PendingScansSql, nameof(BarCodeTrans));
-            await table.ReadAllAsync();
+            table.BuildMapData(table.SqlResults, PendingScansSql, nameof(BarCodeTrans));
             TransactionTable = table;
         }
         catch (Exception e)

@@ -19,7 +19,6 @@ namespace ZensaRo.ViewModels.Base;
 /// </summary>
 public class ViewModelBase(IDialogService dialogService, INavigationService navigationService) : ObservableObject, IViewModelBase
 {
-    private bool _isBusy;
     private bool _showWait;
     private bool _isEnable = true;
 
@@ -29,11 +28,7 @@ public class ViewModelBase(IDialogService dialogService, INavigationService navi
 
     public GlobalSettings GlobalData => GlobalSettings.Instance;
 
-    public bool IsBusy
-    {
-        get => _isBusy;
-        private set => SetProperty(ref _isBusy, value);
-    }
+    public bool IsBusy { get; private set; }
 
     public bool IsInitialized { get; set; }
 
