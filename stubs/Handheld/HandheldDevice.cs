@@ -28,7 +28,7 @@ public sealed class HandheldDevice
     private IView? _focused;
     private Page? _shown;
     private Task _navigation = Task.CompletedTask;
-    private readonly Dictionary<(SfDataGrid, int), View> _cells = [];
+    private readonly Dictionary<int, View> _cells = [];
 
     public HandheldDevice(string dataFolder, TextWriter output)
     {
@@ -216,7 +216,7 @@ public sealed class HandheldDevice
     private void Tap(string name, int row)
     {
         View tapped = row > 0
-            ? _cells.Where(c => c.Key.Item2 == row).Select(c => c.Value).SelectMany(v => Descendants(v).Prepend(v)).OfType<View>()
+            ? Descendants(_cells[row]).Prepend(_cells[row]).OfType<View>()
                 .First(v => v.StyleId == name || v.GetType().GetProperty("Text")?.GetValue(v) as string == name)
             : Find<View>(name);
         if (tapped is not IButtonController button || !tapped.IsEnabled)
@@ -269,7 +269,7 @@ public sealed class HandheldDevice
                     var cell = (View)template.CellTemplate.CreateContent();
                     cell.BindingContext = item;
                     grid.AddLogicalChild(cell);
-                    _cells[(grid, row)] = cell;
+                    _cells[row] = cell;
                     return $"[{cell.StyleId}]";
                 }
                 object? value = item.GetType().GetProperty(column.MappingName)?.GetValue(item);
