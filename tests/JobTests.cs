@@ -31,6 +31,7 @@ public class JobTests
     {
         using var portal = new TestPortal();
         using var device = new Handheld(portal);
+        Assert.Contains("The flyout is shut", device.Do("open Home"));
         Assert.Contains("[Login]", device.Do("show"));
         portal.Sql("UPDATE GALTEZADeviceProduct SET ProductActive = 0");
         Assert.Contains("Problem with the device registration", device.LogIn());
@@ -166,18 +167,23 @@ public class JobTests
     {
         using var portal = new TestPortal();
         using var device = new Handheld(portal);
-        portal.Sql("INSERT INTO BarCodeTrans (EffDate, TransType, InvCodeId, Quantity, UserId, DeviceId) VALUES ('2026-01-01', 0, 1, 5, 12, 7), ('2026-01-01', 1, 2, 6, 12, 7), ('2026-01-01', 1, 2, 7, 12, 8)");
+        portal.Sql("INSERT INTO BarCodeTrans (EffDate, TransType, RefType, RefValueOne, RefValueTwo, InvCodeId, Quantity, MappingCode, UserId, DeviceId) VALUES " +
+                   "('2026-01-01', 0, 1, 3, NULL, 1, 5, NULL, 12, 7), ('2026-01-01', 0, 2, 55, NULL, 2, 1, NULL, 12, 7), ('2026-01-01', 1, 3, 9, NULL, 2, 6, NULL, 12, 7), " +
+                   "('2026-01-01', 3, 0, 4, 1200, NULL, NULL, NULL, 12, 7), ('2026-01-01', 4, NULL, NULL, NULL, 1, NULL, 'ABC123', 12, 7), ('2026-01-01', 1, NULL, NULL, NULL, 2, 7, NULL, 12, 8)");
         device.LogIn();
         device.Do("open Pending Scans");
         string screen = device.Do("show");
-        Assert.Contains("row 1: 01/01 | Charge | BOLT |  | 5 | [DeleteBtn]", screen);
-        Assert.Contains("row 2: 01/01 | Receive | NUT |  | 6 | [DeleteBtn]", screen);
-        Assert.DoesNotContain("row 3", screen);
+        Assert.Contains("row 1: 01/01 | Charge | BOLT | 55 | 5 | [DeleteBtn]", screen);
+        Assert.Contains("row 2: 01/01 | Charge | NUT | 55 | 1 | [DeleteBtn]", screen);
+        Assert.Contains("row 3: 01/01 | Receive | NUT | 9001 | 6 | [DeleteBtn]", screen);
+        Assert.Contains("row 4: 01/01 | Meter Reading |  | TRUCK1 | 1200 | [DeleteBtn]", screen);
+        Assert.Contains("row 5: 01/01 | Barcode Mapping | BOLT | ABC123 |  | [DeleteBtn]", screen);
+        Assert.DoesNotContain("row 6", screen);
 
         Assert.Contains("Do you really want to delete this scan?", device.Do("tap DeleteBtn 1"));
         device.Do("Yes");
-        Assert.Equal(0, Count(portal, "DeviceId = 7 AND TransType = 0"));
-        Assert.Equal(2, Count(portal, "1 = 1"));
+        Assert.Equal(0, Count(portal, "DeviceId = 7 AND RefType = 1"));
+        Assert.Equal(5, Count(portal, "1 = 1"));
     }
 
     [Fact]

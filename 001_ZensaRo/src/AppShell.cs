@@ -12,6 +12,8 @@ public class AppShell : Shell
     public AppShell(INavigationService navigationService)
     {
         Items.Add(new ShellContent { Title = "Login", Route = "Login", FlyoutItemIsVisible = false, ContentTemplate = new DataTemplate(typeof(LoginPage)) });
+        // Login is the way in: its flyout is shut, so no page can be opened before logging in.
+        SetFlyoutBehavior(Items[0], FlyoutBehavior.Disabled);
         Items.Add(new ShellContent { Title = "Home", Route = "Home", ContentTemplate = new DataTemplate(typeof(HomePage)) });
         Items.Add(new ShellContent { Title = "Pending Scans", Route = "Transactions", ContentTemplate = new DataTemplate(typeof(TransactionsPage)) });
         Routing.RegisterRoute("Charge", typeof(ChargePage));

@@ -85,6 +85,9 @@ public sealed class HandheldDevice
         // The app's idle timer ticks on the main thread, as Android's would.
         if (typeof(ZensaRo.App).GetField("IdleTimer", Internal)?.GetValue(Application.Current) is System.Timers.Timer timer)
             timer.SynchronizingObject = _loop;
+        // What the app queued while the device waited for this line (the idle timer's return to
+        // Login) has run on the device by now.
+        if (_loop.Queued > 0) WaitIdle();
         if (_answer != null)
         {
             TaskCompletionSource<string> answer = _answer;
@@ -128,6 +131,8 @@ public sealed class HandheldDevice
                     WeakReferenceMessenger.Default.Send(new BarcodeScannedMessage(string.Empty, false, down ? TriggerPosition.Down : TriggerPosition.Up));
                     break;
                 case "open":
+                    if (((IFlyoutView)Shell).FlyoutBehavior != FlyoutBehavior.Flyout)
+                        throw new InvalidOperationException("The flyout is shut on this screen.");
                     ShellContent content = Shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items)
                         .First(c => c.FlyoutItemIsVisible && string.Equals(c.Title, rest, StringComparison.OrdinalIgnoreCase));
                     _navigation = Shell.GoToAsync("//" + content.Route);

@@ -21,6 +21,9 @@ public sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherP
     /// <summary>Async void methods (event handlers, commands, messages) still running.</summary>
     public int Running => _running;
 
+    /// <summary>Posted actions not yet run.</summary>
+    public int Queued => _queue.Count;
+
     public bool IsDispatchRequired => Thread.CurrentThread != _thread;
 
     public bool Dispatch(Action action)

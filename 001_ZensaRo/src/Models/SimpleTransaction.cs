@@ -7,6 +7,7 @@ public class SimpleTransaction : AllariaRecord
     private int _barCodeTransId;
     private int _transType;
     public string? _code;
+    private string? _reference;
     private decimal? _quantity;
     private DateTime _effDate;
 
@@ -27,6 +28,12 @@ public class SimpleTransaction : AllariaRecord
     {
         get => _code;
         set => SetProperty(ref _code, value);
+    }
+
+    public string? Reference
+    {
+        get => _reference;
+        set => SetProperty(ref _reference, value);
     }
     
     /// <summary>

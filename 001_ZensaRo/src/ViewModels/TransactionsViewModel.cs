@@ -11,9 +11,15 @@ namespace ZensaRo.ViewModels;
 /// <summary>This device's saved scans that the accounting system has not taken yet.</summary>
 public class TransactionsViewModel : ViewModelBase
 {
+    // Reference is what the scan was made against, as the worker entered it (the mapped barcode for a
+    // mapping); Quantity is the quantity, or a meter reading's mileage when it has no hours.
     private const string PendingScansSql =
-        "SELECT t.[BarCodeTransId], t.[TransType], COALESCE(i.[Code], t.[MappingCode]) AS Code, t.[Quantity], t.[EffDate] " +
-        "FROM [BarCodeTrans] t LEFT JOIN [Inventor] i ON i.[InventorId] = t.[InvCodeId] WHERE t.[DeviceId] = @p0 ORDER BY t.[BarCodeTransId]";
+        "SELECT t.[BarCodeTransId], t.[TransType], COALESCE(i.[Code], t.[MappingCode]) AS Code, " +
+        "CASE t.[RefType] WHEN @p1 THEN a.[AcctNbr] WHEN @p2 THEN e.[Code] WHEN @p3 THEN CAST(t.[RefValueOne] AS VARCHAR(10)) " +
+        "WHEN @p4 THEN h.[PONbr] ELSE t.[MappingCode] END AS Reference, COALESCE(t.[Quantity], t.[RefValueTwo]) AS Quantity, t.[EffDate] " +
+        "FROM [BarCodeTrans] t LEFT JOIN [Inventor] i ON i.[InventorId] = t.[InvCodeId] " +
+        "LEFT JOIN [GLAccts] a ON a.[AutoIncrementID] = t.[RefValueOne] LEFT JOIN [Equipmen] e ON e.[EquipmenId] = t.[RefValueOne] " +
+        "LEFT JOIN [POHeader] h ON h.[POHeaderId] = t.[RefValueOne] WHERE t.[DeviceId] = @p0 ORDER BY t.[BarCodeTransId]";
 
     private AllariaTable<SimpleTransaction> _transactionTable = new();
     private SimpleTransaction? _selectedRow;
@@ -39,7 +45,8 @@ public class TransactionsViewModel : ViewModelBase
 #endif
         try
         {
-            var table = await Lookup.ReadTableAsync<SimpleTransaction>(await GlobalData.GetAuthorizedPortalConnection(), PendingScansSql, GlobalData.DeviceId);
+            var table = await Lookup.ReadTableAsync<SimpleTransaction>(await GlobalData.GetAuthorizedPortalConnection(), PendingScansSql, GlobalData.DeviceId,
+                (int)BarCodeReferenceType.Account, (int)BarCodeReferenceType.Equipment, (int)BarCodeReferenceType.WorkOrder, (int)BarCodeReferenceType.PurchaseOrder);
             // Rows are deleted from the table they were read from.
             table.BuildMapData(table.SqlResults, PendingScansSql, nameof(BarCodeTrans));
             TransactionTable = table;
