@@ -22,7 +22,7 @@ public class MinoLinTests
         var guid = Guid.NewGuid();
         var date = new DateTime(2026, 12, 13, 8, 30, 0);
         foreach (object value in new object[] { 'é', (short)-3, (ushort)3, 42, (byte)7, 5u, -6L, 7UL, 1.5f, 2.25d, date, 12.345m, guid,
-                     TimeSpan.FromMinutes(3), new DateOnly(2026, 1, 2), "text", new Uri("http://localhost/a") })
+                     TimeSpan.FromMinutes(3), new DateOnly(2026, 1, 2), "text", new Uri("http://localhost/a"), new Uri("scans/1", UriKind.Relative) })
             Assert.Equal(value, RoundTrip(value));
 
         Assert.Equal(9, RoundTrip<int?>(9));
@@ -39,6 +39,10 @@ public class MinoLinTests
         Assert.Equal(new byte[] { 1, 2, 3 }, RoundTrip(new byte[] { 1, 2, 3 }));
         var stream = (MemoryStream)RoundTrip(new MemoryStream([9, 8, 7]))!;
         Assert.Equal(new byte[] { 9, 8, 7 }, stream.ToArray());
+        var justFilled = new MemoryStream();
+        justFilled.Write([6, 5]);
+        Assert.Equal(new object[] { new byte[] { 6, 5 }, "after" },
+            ((object?[])RoundTrip(new object[] { justFilled, "after" })!).Select(o => o is MemoryStream m ? m.ToArray() : o));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using MinoLin;
 using SharedCode;
 using ZensaRo.Models;
@@ -57,6 +58,18 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task ClientConnectsAgainOnceThePortalIsBack()
+    {
+        using var portal = new TestPortal();
+        PortalSqlCalls client = portal.Client();
+        Assert.Equal(3, await client.ExecuteScalerAsync("SELECT COUNT(*) FROM Inventor"));
+        portal.Stop();
+        await Record.ExceptionAsync(() => client.ExecuteScalerAsync("SELECT COUNT(*) FROM Inventor"));
+        portal.Restart();
+        Assert.Equal(3, await client.ExecuteScalerAsync("SELECT COUNT(*) FROM Inventor"));
+    }
+
+    [Fact]
     public async Task RefusalsAndErrors()
     {
         using var portal = new TestPortal();
@@ -72,20 +85,27 @@ public class PortalTests
     {
         using var portal = new TestPortal();
         var items = new AllariaTable<Inventor>(portal.Client());
-        await items.PrepareAllariaQueryAndReadResults("SELECT * FROM Inventor ORDER BY InventorId");
+        await items.PrepareAllariaQueryAndReadResults("SELECT * -- every column\nFROM Inventor ORDER BY InventorId");
         Assert.Equal(3, items.Rows.Count);
         Assert.Equal(("BOLT", 10m, false), (items.Rows[0].Code, items.Rows[0].BaseQty, items.Rows[0].SuppressQtyCheck));
 
         var scans = new AllariaTable<BarCodeTrans>(portal.Client());
         await scans.PrepareAllariaQueryOnly("SELECT * FROM [BarCodeTrans] WHERE 1 = 0");
-        foreach (int quantity in new[] { 4, 5 })
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        try
         {
-            BarCodeTrans row = scans.NewRow();
-            (row.EffDate, row.TransType, row.Quantity, row.UserId, row.DeviceId) = (new DateTime(2026, 12, 13), 0, quantity, 12, 7);
-            await scans.UpdateAsync();
+            foreach (int quantity in new[] { 4, 5 })
+            {
+                BarCodeTrans row = scans.NewRow();
+                (row.EffDate, row.TransType, row.Quantity, row.UserId, row.DeviceId) = (new DateTime(2026, 12, 3), 0, quantity, 12, 7);
+                await scans.UpdateAsync();
+            }
         }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.Equal(2, scans.Rows[1].BarCodeTransId);
         Assert.Equal(5L, portal.Sql("SELECT Quantity FROM BarCodeTrans WHERE BarCodeTransId = 2"));
+        Assert.Equal(new DateTime(2026, 12, 3), await portal.Client().ExecuteScalerAsync("SELECT EffDate FROM BarCodeTrans WHERE BarCodeTransId = 2"));
     }
 
     [Fact]
@@ -104,6 +124,45 @@ public class PortalTests
         products.DeleteRow(products.Rows[0]);
         await products.UpdateAsync();
         Assert.Equal(0L, portal.Sql("SELECT COUNT(*) FROM GALTEZADeviceProduct"));
+    }
+
+    /// <summary>A scan with only some of BarCodeTrans's columns.</summary>
+    private class Scan : AllariaRecord
+    {
+        [PrimaryKey, AutoGen]
+        public int BarCodeTransId { get; set; }
+        public DateTime EffDate { get; set; }
+        public int TransType { get; set; }
+        public int UserId { get; set; }
+        public int DeviceId { get; set; }
+    }
+
+    /// <summary>A device row that keeps a modified flag but no original data.</summary>
+    private class Device
+    {
+        [PrimaryKey]
+        public int DeviceId { get; set; }
+        public string DeviceName { get; set; } = string.Empty;
+        public AllariaRecordStatus AllariaModified { get; set; }
+    }
+
+    [Fact]
+    public async Task TableSavesRowsOfClassesWithFewerColumns()
+    {
+        using var portal = new TestPortal();
+        var scans = new AllariaTable<Scan>(portal.Client());
+        await scans.PrepareAllariaQueryOnly("SELECT * FROM [BarCodeTrans] WHERE 1 = 0", nameof(BarCodeTrans));
+        Scan scan = scans.NewRow();
+        (scan.EffDate, scan.UserId, scan.DeviceId) = (new DateTime(2026, 12, 13), 12, 7);
+        Assert.True(await scans.UpdateAsync(scan));
+        Assert.Equal(1L, portal.Sql("SELECT COUNT(*) FROM BarCodeTrans WHERE DeviceId = 7"));
+
+        var devices = new AllariaTable<Device>(portal.Client());
+        await devices.PrepareAllariaQueryAndReadResults("SELECT * FROM GALTEZADevices", "GALTEZADevices");
+        devices.Rows[0].DeviceName = "Receiving dock";
+        devices.Rows[0].AllariaModified |= AllariaRecordStatus.Modified;
+        Assert.True(await devices.UpdateAsync(devices.Rows[0]));
+        Assert.Equal("Receiving dock", portal.Sql("SELECT DeviceName FROM GALTEZADevices WHERE DeviceId = 7"));
     }
 
     private class WrongProduct

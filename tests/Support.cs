@@ -29,7 +29,7 @@ public sealed class TestPortal : IDisposable
         """;
 
     private readonly string _folder = Directory.CreateTempSubdirectory("portal").FullName;
-    private readonly PortalServer _server;
+    private PortalServer _server;
 
     public TestPortal(string seed = Seed)
     {
@@ -54,6 +54,16 @@ public sealed class TestPortal : IDisposable
         connection.Open();
         using var command = new SqliteCommand(sql, connection);
         return command.ExecuteScalar();
+    }
+
+    /// <summary>Stops the portal's server, closing its connections.</summary>
+    public void Stop() => _server.Dispose();
+
+    /// <summary>Starts the stopped portal's server again on the same database and port.</summary>
+    public void Restart()
+    {
+        _server = new PortalServer(DbFile, null, []);
+        _server.Start(Port);
     }
 
     public void Dispose()

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Reflection;
 using SharedCode.MvvmModels;
 using System.Text;
+using System.Globalization;
 
 namespace MinoLin;
 
@@ -265,7 +266,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 	{
 		if (PortalInterfaceCalls == null) throw new AllariaPortalException("No Portal Defined");
 		//if a carrage return is in the sql text, sometimes the sql parser has problems that causes error, it's very rare, but just to be safe.
-		sqlText = sqlText.Replace(Environment.NewLine, " ");
+		sqlText = sqlText.Replace(Environment.NewLine, "\n");
 		CogSqlResults? temp = await PortalInterfaceCalls.ExecuteReaderAsync(sqlText, transactionid).ConfigureAwait(false);
 		SqlResults = temp;
 		if (SqlResults != null && SqlResults.Error)
@@ -385,7 +386,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		{
 			case "Char":
 				char? charvalue = (char?)(propval ?? '\0');
-				return "'" + charvalue.ToString() + "'";
+				return "'" + charvalue.ToString()!.Replace("'", "''") + "'";
 			case "Guid":
 				Guid? gdval = (Guid?)(propval ?? Guid.Empty);
 				string strvalue = AntiSqlInjection.ValidateSqlValue(gdval.ToString());
@@ -400,10 +401,10 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 				return "'" + value + "'";
 			case "DateTime":
 				DateTime? datetimevalue = (DateTime?)(propval ?? DateTime.MinValue);
-				return "'" + datetimevalue.ToString() + "'";
+				return "'" + datetimevalue.Value.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
 			case "DateOnly":
 				DateOnly? dateonlyvalue = (DateOnly?)(propval ?? DateOnly.MinValue);
-				return "'" + dateonlyvalue.ToString() + "'";
+				return "'" + dateonlyvalue.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
 			case "Boolean":
 				bool? boolvalue = (bool?)(propval ?? false);
 				return boolvalue == true ? "1" : "0";
@@ -461,7 +462,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 	public void BuildMapData(CogSqlResults sqlres, string sqlText, string tableName)
 	{
 		//First test if a carriage return is part of the query text, and strip it out if it is.
-		sqlText = sqlText.Replace(Environment.NewLine, " ");
+		sqlText = sqlText.Replace(Environment.NewLine, "\n");
 		TableName = tableName;
 		SqlText = sqlText;
 		SqlResults = sqlres;
@@ -476,7 +477,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		{
 			if (OriginalDataIndex != -1)
 			{
-				object[] temp = new object[_classPropertyInfo.Length];
+				object[] temp = new object[SqlSchema.Length];
 				_classPropertyInfo[OriginalDataIndex].SetValue(rowobj, temp, null);
 			}
 
@@ -652,7 +653,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 			Rows.Remove(t);
 			return;
 		}
-		object[]? origdata = _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+		object[]? origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
 		//not inserted, original data is set, reset all the data to origindata
 		if (origdata != null)
 		{
@@ -735,7 +736,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 
 			if (!mod.HasFlag(AllariaRecordStatus.Modified))
 				return true;
-			origdata = _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+			origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
 			if (mod.HasFlag(AllariaRecordStatus.Inserted))
 			{
 				var sbquery = new StringBuilder(string.Format(sb + "INSERT INTO [{0}] (", TableName));
@@ -994,7 +995,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 				AllariaRecordStatus mod = (AllariaRecordStatus?)_classPropertyInfo[ModifiedIndex].GetValue(t) ?? AllariaRecordStatus.None;
 				if (mod.HasFlag(AllariaRecordStatus.Modified))
 				{
-					object[]? origdata = _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+					object[]? origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
 					if (mod.HasFlag(AllariaRecordStatus.Inserted))
 					{
 						var sbquery = new StringBuilder(string.Format(sbuitext + "INSERT INTO [{0}] (", TableName));
@@ -1123,7 +1124,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		foreach (ChangeLog cl in changes)
 		{
 			T t = Rows[cl.RecordRowPosition];
-			object[]? origdata = _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+			object[]? origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
 			if (cl.RecordColPosition == int.MaxValue)
 			{
 				//it's an inserted record

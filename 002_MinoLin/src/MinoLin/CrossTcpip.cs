@@ -30,11 +30,8 @@ public class CrossTcpip
 
     public void CloseConnection()
     {
-        if (Tcpclient.Connected)
-        {
-            Tcpclient.Close();
-            Tcpclient = new() { NoDelay = true };
-        }
+        Tcpclient.Close();
+        Tcpclient = new() { NoDelay = true };
     }
 
     internal int ConnectTimeout = 30000;
@@ -50,6 +47,8 @@ public class CrossTcpip
             {
                 if (!Tcpclient.Connected)
                 {
+                    // a client that lost its connection cannot connect again, so a new one takes its place
+                    CloseConnection();
                     await Tcpclient.ConnectAsync(RemoteEndPoint.Address, Port).ConfigureAwait(false);
                 }
                 return;
@@ -245,7 +244,7 @@ public class CrossTcpip
                 int packetLen = (int)packetData.Length;
                 byte[] pSize = BitConverter.GetBytes(packetLen);
                 // setup a cancel token for network timeout
-                CancellationTokenSource cts = new();
+                using CancellationTokenSource cts = new();
                 cts.CancelAfter(SendTimeout);
                 // send packet size byte 1 - 4
                 await nstream.WriteAsync(pSize, 0, pSize.Length, cts.Token).ConfigureAwait(false);
@@ -282,7 +281,7 @@ public class CrossTcpip
     /// <returns></returns>
     private async Task<byte[]> ReadDataBlockAsync(int totalbytestoread)
     {
-        CancellationTokenSource cts = new();
+        using CancellationTokenSource cts = new();
         try
         {
             byte[] buffer = Helpers.ByteDatabuf.TakeBuffer(totalbytestoread);

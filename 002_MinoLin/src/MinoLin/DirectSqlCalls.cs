@@ -162,6 +162,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
             await using SqlCommand sqlCommand = new(sqlString, SqlConnect, Sqltransaction) { CommandTimeout = SqlCommandTimeout };
             SqlCmd = sqlCommand;
             AddParameters(sqlCommand, parameters);
+            RowCount = 0;
             sqlCommand.StatementCompleted += _sqlCmd_StatementCompleted;
             if (useScaler)
             {
@@ -323,7 +324,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
 
     public async Task<CogSqlResults> ExecuteReaderAsync(string sqlStatement, int transactionId = 0, bool admin = false, object?[]? parameters = null)
     {
-        sqlStatement = sqlStatement.Replace(Environment.NewLine, " ");
+        sqlStatement = sqlStatement.Replace(Environment.NewLine, "\n");
         CogSqlResults sqlResults = new();
         try
         {
@@ -360,6 +361,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
             }
             else
             {
+                SqlDataReader.Close();
                 if (transactionId == 0)
                 {
                     CloseConnections();
@@ -397,6 +399,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
                 return sqlDataSet;
             }
             sqlDataSet.Finished = true;
+            SqlDataReader?.Close();
             if (Sqltransaction is null)
             {
                 CloseConnections();

@@ -200,9 +200,8 @@ public class CsonSerializer
                 // Capacity is trimmed to Length before copying, so the source stream must be
                 // expandable.
                 m.Capacity = (int)m.Length;
-                // CopyTo starts at the source's current Position, while the prefix holds the full
-                // Length, so the source should be at position 0.
-                m.CopyTo(ms);
+                // WriteTo writes the whole stream whatever its Position, as the prefix's full Length says.
+                m.WriteTo(ms);
                 break;
             case CsonPrimType.Null:
             case CsonPrimType.Object:
@@ -324,7 +323,7 @@ public class CsonSerializer
                 CheckLength(uriLen, ms);
                 var uriBytes = new byte[uriLen];
                 ms.Read(uriBytes, 0, uriBytes.Length);//read the bytes
-                return new Uri(_encoding.GetString(uriBytes));
+                return new Uri(_encoding.GetString(uriBytes), UriKind.RelativeOrAbsolute);
             case CsonPrimType.String:
                 ms.Read(_internalBuffer, 0, 4);//int count of the following bytes
                 var sLen = BitConverter.ToInt32(_internalBuffer, 0);
