@@ -69,7 +69,11 @@ public class JobTests
         device.Do("scan W55C");
         Assert.Contains("entry WolEntry \"1\" *", device.Do("show"));
         device.Do("enter WolEntry");
-        device.Do("scan BOLT");
+        portal.Sql("UPDATE Inventor SET BaseQty = NULL WHERE Code = 'NUT'");
+        device.Do("scan NUT");
+        Assert.Contains("greater than the quantity you have on hand", device.Do("tap SaveBtn"));
+        device.Do("type InventoryEntry BOLT");
+        device.Do("enter InventoryEntry");
         device.Do("type QuantityEntry 11");
         Assert.Contains("greater than the quantity you have on hand", device.Do("tap SaveBtn"));
         Assert.Equal(0, Count(portal, "1 = 1"));
@@ -124,6 +128,13 @@ public class JobTests
         device.Do("tap imgMeterads");
         device.Do("scan ETRUCK1C");
         Assert.Contains("Please enter either Hours or Mileage", device.Do("tap SaveBtn"));
+
+        device.Do("type HoursEntry abc");
+        Assert.Contains("Quantity must be a number.", device.Do("tap SaveBtn"));
+        device.Do("type HoursEntry");
+        device.Do("type MileageEntry 0");
+        Assert.Contains("Mileage must be greater than 0.", device.Do("tap SaveBtn"));
+        Assert.Equal(0, Count(portal, "1 = 1"));
 
         device.Do("type MileageEntry 1200");
         device.Do("tap SaveBtn");

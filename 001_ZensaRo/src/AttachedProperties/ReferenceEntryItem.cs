@@ -169,7 +169,7 @@ public class ReferenceEntryItem : EntryItem
         {
             // Any lookup failure aborts the whole validation, including a failure on one type
             // during an unknown-type search.
-            throw new Exception("An error occurred while looking up the entry.\n\n" + e.InnerException);
+            throw new Exception("An error occurred while looking up the entry.\n\n" + (e.InnerException ?? e), e);
         }
 
 

@@ -30,8 +30,8 @@ namespace ZensaRo.ViewModels
             get { return _curPos; }
             set
             {
-                OnPropertyChanged(nameof(curPos));
                 _curPos = value;
+                OnPropertyChanged(nameof(curPos));
             }
         }
 
@@ -322,7 +322,7 @@ namespace ZensaRo.ViewModels
 
                     if (onHand != null)
                     {
-                        var totalOnHand = onHand.BaseQty + onHand.PendingQty;
+                        var totalOnHand = (onHand.BaseQty ?? 0) + (onHand.PendingQty ?? 0);
                         if (totalOnHand < this.QtyItem.Qty)
                         {
                             await OnFailedSave("The quantity you are attempting to charge is greater than the quantity you have on hand." +

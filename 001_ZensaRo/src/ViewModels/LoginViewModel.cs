@@ -146,6 +146,7 @@ namespace ZensaRo.ViewModels
                 case > 8066:
                     await ShowSnackbar("ZensaRo requires an update. Please update the application to continue.");
                     this.ShowWait = false;
+                    this.isEnable = true;
                     return;
                 case 0:
                     this.ShowWait = false;
@@ -154,6 +155,7 @@ namespace ZensaRo.ViewModels
                 case < 8066:
                     await ShowSnackbar("ZensaRo requires an updated version of your Pro Fund Accounting database to continue. Please contact your administrator to update your database.");
                     this.ShowWait = false;
+                    this.isEnable = true;
                     return;
             }
 
@@ -179,7 +181,9 @@ namespace ZensaRo.ViewModels
                 catch (Exception e)
                 {
                     this.ShowWait = false;
+                    this.isEnable = true;
                     await ShowSnackbar(e.Message);
+                    return;
                 }
 
                 if (userId == 0)

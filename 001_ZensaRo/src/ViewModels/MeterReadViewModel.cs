@@ -266,7 +266,12 @@ public class MeterReadViewModel : Base.ViewModelBase
             try
             {
                 // Check that the hours are valid
-                await SubmitHours();
+                if (!await SubmitHours())
+                {
+                    ShowWait = false;
+                    isEnable = true;
+                    return;
+                }
             }
             catch (Exception exC)
             {
@@ -281,7 +286,12 @@ public class MeterReadViewModel : Base.ViewModelBase
             try
             {
                 // Check that the mileage is valid
-                await SubmitMileage();
+                if (!await SubmitMileage())
+                {
+                    ShowWait = false;
+                    isEnable = true;
+                    return;
+                }
             }
             catch (Exception exC)
             {

@@ -126,7 +126,7 @@ public class PhysicalViewModel : Base.ViewModelBase
         }
 
         //Do not allow if there is pending activity
-        if  (InvOnHand.PendingQty != 0)
+        if  ((InvOnHand.PendingQty ?? 0) != 0)
         {
             await OnFailedEntry(InvItem, $"Unable to set physical inventory. Pending activity was detected.\n\n" +
             $"Usage Pending: {(InvOnHand.PendingQty ?? 0).ToString("0.##")} {InvItem.InvItem.UnitText}");

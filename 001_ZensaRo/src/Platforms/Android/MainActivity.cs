@@ -39,6 +39,7 @@ namespace ZensaRo
             MainActivityInstance = this;
             //now do sounds
             atts = new AudioAttributes.Builder()?.SetUsage(AudioUsageKind.AssistanceSonification)?.SetContentType(AudioContentType.Sonification)?.Build();
+            sounds?.Release();
             sounds = new SoundPool.Builder()?.SetAudioAttributes(atts)?.Build();
             if(sounds != null)
             {
