@@ -490,6 +490,9 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 
 	}
 
+	//the row's original data, or null when the class keeps none
+	private object[]? OriginalData(T t) => OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+
 	public T NewRow(bool insert = true)
 	{
 		T r = new();
@@ -653,7 +656,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 			Rows.Remove(t);
 			return;
 		}
-		object[]? origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+		object[]? origdata = OriginalData(t);
 		//not inserted, original data is set, reset all the data to origindata
 		if (origdata != null)
 		{
@@ -736,7 +739,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 
 			if (!mod.HasFlag(AllariaRecordStatus.Modified))
 				return true;
-			origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+			origdata = OriginalData(t);
 			if (mod.HasFlag(AllariaRecordStatus.Inserted))
 			{
 				var sbquery = new StringBuilder(string.Format(sb + "INSERT INTO [{0}] (", TableName));
@@ -995,7 +998,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 				AllariaRecordStatus mod = (AllariaRecordStatus?)_classPropertyInfo[ModifiedIndex].GetValue(t) ?? AllariaRecordStatus.None;
 				if (mod.HasFlag(AllariaRecordStatus.Modified))
 				{
-					object[]? origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+					object[]? origdata = OriginalData(t);
 					if (mod.HasFlag(AllariaRecordStatus.Inserted))
 					{
 						var sbquery = new StringBuilder(string.Format(sbuitext + "INSERT INTO [{0}] (", TableName));
@@ -1124,7 +1127,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		foreach (ChangeLog cl in changes)
 		{
 			T t = Rows[cl.RecordRowPosition];
-			object[]? origdata = OriginalDataIndex == -1 ? null : _classPropertyInfo[OriginalDataIndex].GetValue(t) as object[];
+			object[]? origdata = OriginalData(t);
 			if (cl.RecordColPosition == int.MaxValue)
 			{
 				//it's an inserted record
