@@ -12,7 +12,7 @@ namespace MinoLin;
 public class CrossTcpip
 {
 
-    internal List<IPAddress>? RemoteHostName;
+    internal List<IPAddress>? RemoteAddresses;
     internal IPEndPoint? LocalEndPoint;
     internal IPEndPoint? RemoteEndPoint;
     internal TcpClient Tcpclient;
@@ -22,7 +22,7 @@ public class CrossTcpip
     /// </summary>
     public CrossTcpip()
     {
-        RemoteHostName = default;
+        RemoteAddresses = default;
         LocalEndPoint = default;
         RemoteEndPoint = default;
         Tcpclient = new() { NoDelay = true };
@@ -64,16 +64,16 @@ public class CrossTcpip
         {
             throw new AllariaConnectionException($"Specified host name not passed. {host}");
         }
-        if (!GetHostName(host, out RemoteHostName))
+        if (!GetHostAddresses(host, out RemoteAddresses))
         {
             throw new AllariaConnectionException($"Specified host name not found. {host}");
         }
         try
         {
-            if (RemoteHostName is not null && Port != 0)
+            if (RemoteAddresses is not null && Port != 0)
             {
                 await Tcpclient.ConnectAsync(
-                    RemoteHostName.Where(ipaddr => ipaddr.AddressFamily.Equals(AddressFamily.InterNetwork))
+                    RemoteAddresses.Where(ipaddr => ipaddr.AddressFamily.Equals(AddressFamily.InterNetwork))
                         .ToArray(), Port).ConfigureAwait(false);
                 LocalEndPoint = Tcpclient.Client.LocalEndPoint as IPEndPoint;
                 RemoteEndPoint = Tcpclient.Client.RemoteEndPoint as IPEndPoint;
@@ -321,12 +321,12 @@ public class CrossTcpip
     }
     
     /// <summary>
-    /// Gets the name of the host.
+    /// Gets the addresses of the host.
     /// </summary>
     /// <param name="ipOrhost">The ip orhost.</param>
-    /// <param name="hostName">Name of the host.</param>
+    /// <param name="addresses">The addresses of the host.</param>
     /// <returns></returns>
-    private static bool GetHostName(string ipOrhost, out List<IPAddress>? hostName)
+    private static bool GetHostAddresses(string ipOrhost, out List<IPAddress>? addresses)
     {
         List<IPAddress> iplist = [];
         try
@@ -358,7 +358,7 @@ public class CrossTcpip
         }
         finally
         {
-            hostName = iplist;
+            addresses = iplist;
         }
     }
 }

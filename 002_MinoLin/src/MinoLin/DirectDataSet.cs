@@ -25,40 +25,40 @@ public class DirectDataSet : SharedCode.CogSqlDataSet
             {
                 return null;
             }
-            object[] jsonArray = _dataResults[0];
+            object[] row = _dataResults[0];
             _dataResults.RemoveAt(0);
-            if (jsonArray is null)
+            if (row is null)
             {
                 return null;
             }
-            for (int i = 0; i < jsonArray.Length; i++)
+            for (int i = 0; i < row.Length; i++)
             {
-                if (jsonArray[i] is null)
+                if (row[i] is null)
                 {
                     continue;
                 }
-                switch (jsonArray[i])
+                switch (row[i])
                 {
                     case DBNull _:
-                        jsonArray[i] = null;
+                        row[i] = null;
                         break;
                     default:
                     {
-                        if (jsonArray[i]?.GetType() == typeof(object[]))
+                        if (row[i]?.GetType() == typeof(object[]))
                         {
-                            object[] tmparray = (object[])jsonArray[i]!;
+                            object[] tmparray = (object[])row[i]!;
                             byte[] newarray = new byte[tmparray.Length];
                             for (int j = 0; j < tmparray.Length; j++ )
                             {
                                 newarray[j] = Convert.ToByte(tmparray[j]);
                             }
-                            jsonArray[i] = newarray;
+                            row[i] = newarray;
                         }
                         break;
                     }
                 }
             }
-            return jsonArray;
+            return row;
         }
         catch 
         {
