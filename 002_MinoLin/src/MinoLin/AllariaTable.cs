@@ -267,8 +267,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		if (PortalInterfaceCalls == null) throw new AllariaPortalException("No Portal Defined");
 		//if a carrage return is in the sql text, sometimes the sql parser has problems that causes error, it's very rare, but just to be safe.
 		sqlText = sqlText.Replace(Environment.NewLine, "\n");
-		CogSqlResults? temp = await PortalInterfaceCalls.ExecuteReaderAsync(sqlText, transactionid).ConfigureAwait(false);
-		SqlResults = temp;
+		SqlResults = await PortalInterfaceCalls.ExecuteReaderAsync(sqlText, transactionid).ConfigureAwait(false);
 		if (SqlResults != null && SqlResults.Error)
 		{
 			throw new AllariaReadException(SqlResults.Message);
@@ -337,8 +336,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		Rows.SuppressChangeNotifications = SuppressChangeNotificationsForRowsCollection;
 		Rows.Clear();
 		DelRows.Clear();
-		CogSqlResults? sqlres = await PortalInterfaceCalls.ExecuteReaderAsync(SqlText, transactionid).ConfigureAwait(false);
-		SqlResults = sqlres;
+		SqlResults = await PortalInterfaceCalls.ExecuteReaderAsync(SqlText, transactionid).ConfigureAwait(false);
 		if (SqlResults == null) return false;
 		if (SqlResults.Error) throw new AllariaReadException(SqlResults.Message);
 		if (SqlResults.HasRows) await ReadAllAsync().ConfigureAwait(false);
@@ -358,8 +356,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		Rows.SuppressChangeNotifications = SuppressChangeNotificationsForRowsCollection;
 		Rows.Clear();
 		DelRows.Clear();
-		CogSqlResults? sqlres = await PortalInterfaceCalls.ExecuteReaderAsync(sqlQuery, transactionid).ConfigureAwait(false);
-		SqlResults = sqlres;
+		SqlResults = await PortalInterfaceCalls.ExecuteReaderAsync(sqlQuery, transactionid).ConfigureAwait(false);
 		if (SqlResults == null) return false;
 		if (SqlResults.Error) throw new AllariaReadException(SqlResults.Message);
 		if (SqlResults.HasRows) await ReadAllAsync().ConfigureAwait(false);
@@ -381,8 +378,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		if (propval == null && thisschema.AllowNulls)
 			return "NULL";
 
-		string name_without_nullable = localType.Name;
-		switch (name_without_nullable)
+		switch (localType.Name)
 		{
 			case "Char":
 				char? charvalue = (char?)(propval ?? '\0');
@@ -477,8 +473,7 @@ public class AllariaTable<T> : ObservableObject, IDisposable where T : new()
 		{
 			if (OriginalDataIndex != -1)
 			{
-				object[] temp = new object[SqlSchema.Length];
-				_classPropertyInfo[OriginalDataIndex].SetValue(rowobj, temp, null);
+				_classPropertyInfo[OriginalDataIndex].SetValue(rowobj, new object[SqlSchema.Length], null);
 			}
 
 			_classPropertyInfo[ModifiedIndex].SetValue(rowobj, (AllariaRecordStatus.Inserted | AllariaRecordStatus.Modified));

@@ -67,8 +67,7 @@ public class DirectSqlCalls : ISqlInterfaceCalls, IDisposable
     /// </summary>
     public void CloseConnections()
     {
-        SqlDataReader? sqldatatables = SqlDataReader;
-        if (sqldatatables is { IsClosed: false })
+        if (SqlDataReader is { IsClosed: false })
         {
             SqlDataReader.Close();
         }

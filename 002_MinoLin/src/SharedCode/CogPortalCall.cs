@@ -41,8 +41,7 @@ namespace SharedCode
     /// <param name="ms"></param>
     public void DeSerialize(CsonSerializer ser, ref MemoryStream ms)
     {
-      var buffer = (byte)(ser.ReadObject(ref ms) ?? 0);
-      FCall = (FunctionCallsEnum)buffer;
+      FCall = (FunctionCallsEnum)(byte)(ser.ReadObject(ref ms) ?? 0);
       Token = (string)(ser.ReadObject(ref ms) ?? string.Empty);
       AdminFlag = (bool)(ser.ReadObject(ref ms) ?? false);
       TransactionId = (int)(ser.ReadObject(ref ms) ?? 0);

@@ -25,8 +25,7 @@ public static class Helpers
         if (parts.Length >= 1)
             ipAddress = parts[0];
 
-        var result = parts.Length != 2 || int.TryParse(parts[1], out port);
-        return result; // parsing successful
+        return parts.Length != 2 || int.TryParse(parts[1], out port); // parsing successful
     }
 
     public static string ByteArrayToHex(this byte[] bytes)
