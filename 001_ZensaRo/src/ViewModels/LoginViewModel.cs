@@ -56,7 +56,7 @@ namespace ZensaRo.ViewModels
         {
             SettingsCommand = new AsyncRelayCommand(SettingsAsync);
             LoginCommand = new AsyncRelayCommand(LoginAsync);
-            VersionString = "Version: 2.2";
+            VersionString = "Version: " + App.AppVersion;
         }
 
         public override async Task InitializeAsync()
@@ -143,7 +143,7 @@ namespace ZensaRo.ViewModels
             var dbVersion = await GetCurrentDatabaseVersion();
             switch (dbVersion)
             {
-                case > 8066:
+                case > App.AppDbVersion:
                     await ShowSnackbar("ZensaRo requires an update. Please update the application to continue.");
                     this.ShowWait = false;
                     this.isEnable = true;
@@ -152,7 +152,7 @@ namespace ZensaRo.ViewModels
                     this.ShowWait = false;
                     this.isEnable = true;
                     return;
-                case < 8066:
+                case < App.AppDbVersion:
                     await ShowSnackbar("ZensaRo requires an updated version of your Pro Fund Accounting database to continue. Please contact your administrator to update your database.");
                     this.ShowWait = false;
                     this.isEnable = true;

@@ -326,7 +326,7 @@ public class MeterReadViewModel : Base.ViewModelBase
 
             var InsertedItem = Transactions.NewRow();
             InsertedItem.EffDate = effDate;
-            InsertedItem.TransType = 3;
+            InsertedItem.TransType = (int)BarCodeTransType.MeterReading;
             // The reference type and its value identify which equipment or work order the reading
             // belongs to.
             InsertedItem.RefType = (int?)RefItem.RefType;

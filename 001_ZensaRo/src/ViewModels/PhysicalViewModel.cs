@@ -314,7 +314,7 @@ public class PhysicalViewModel : Base.ViewModelBase
 
             var InsertedItem = Transactions.NewRow();
             InsertedItem.EffDate = effDate;
-            InsertedItem.TransType = 2;
+            InsertedItem.TransType = (int)BarCodeTransType.Physical;
             // Quantity holds the counted amount. Rate and Amount record the on-hand quantity and
             // value at the time of the count, so the adjustment can be worked out later.
             InsertedItem.Quantity = QtyItem.Qty;
