@@ -35,8 +35,7 @@ public static class MauiProgram
 
         builder.ConfigureSyncfusionCore();
 
-        var app = builder.Build();
-        return app;
+        return builder.Build();
     }
 
     public static MauiAppBuilder RegisterAppServices(this MauiAppBuilder mauiAppBuilder)

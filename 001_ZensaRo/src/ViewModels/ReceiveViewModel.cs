@@ -197,7 +197,7 @@ public class ReceiveViewModel : ViewModelBase
     private async Task<bool> ValidateInvInPo()
     {
         // see if the item is on the purchase order if it's from the purchase order and that po is entered
-        if ((int)PurchaseOrderItem.RefData != 0 && InvItem.IsValidated)
+        if (PurchaseOrderItem.RefData != 0 && InvItem.IsValidated)
         {
             try
             {

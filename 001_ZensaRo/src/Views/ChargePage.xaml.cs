@@ -55,8 +55,7 @@ namespace ZensaRo.Views
             {
                 Services.AudioPlayer.PlaySuccessSound();
                 // if we scanned a new Work Order
-                var code = Vm.RefItem;
-                if (code?.RefType == Models.BarCodeReferenceType.WorkOrder)
+                if (Vm.RefItem?.RefType == Models.BarCodeReferenceType.WorkOrder)
                 {
                     Vm.MaybeShowWorkOrderLine();
                 }

@@ -28,7 +28,7 @@ namespace ZensaRo.Views
         protected override async void OnNavigatedTo(NavigatedToEventArgs args)
         {
             base.OnNavigatedTo(args);
-            ((Shell)Microsoft.Maui.Controls.Shell.Current).Title = Title;
+            Shell.Current.Title = Title;
 
             ReferenceEntry.Focus();
             Vm.AfterSaveFocusEntry = ReferenceEntry;
