@@ -212,8 +212,8 @@ namespace ZensaRo.ViewModels
             try
             {
                 var portalConnection = await GlobalData.GetAuthorizedPortalConnection();
-                var portalDptVersion = await portalConnection.ExecuteScalerAsync("SELECT MAX(DBVersion) FROM BarCodeDBVersion;");
-                version = (portalDptVersion as int?) ?? 0;
+                var portalDbVersion = await portalConnection.ExecuteScalerAsync("SELECT MAX(DBVersion) FROM BarCodeDBVersion;");
+                version = (portalDbVersion as int?) ?? 0;
             }
             catch (Exception e)
             {
